@@ -296,7 +296,6 @@ namespace FirmaElectronicaV2
                             elUri = "";
                         }
 
-                        error = false;
                         xmlFile = Sign(xmlFile, titular, elUri);
                         if (xmlFile.IndexOf("Error.-") > -1)
                         {
