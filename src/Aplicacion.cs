@@ -303,7 +303,7 @@ namespace FirmaElectronicaV2
                             mysalida = xmlFile;
                         }
 
-                        byte[] nuevo = System.Text.Encoding.Default.GetBytes(xmlFile);
+                        byte[] nuevo = System.Text.Encoding.UTF8.GetBytes(xmlFile);
                         xmlFile = Convert.ToBase64String(nuevo);
                         salida = salida + "<Actuacion id=\"" + elUriSalida + "\">" + xmlFile + "</Actuacion>";
                     }
@@ -377,7 +377,7 @@ namespace FirmaElectronicaV2
 
                 var keyInfo = new System.Security.Cryptography.Xml.KeyInfo();
 
-                var rsaKey = (System.Security.Cryptography.RSACryptoServiceProvider)certificate.PrivateKey;
+                var rsaKey = certificate.GetRSAPrivateKey();
                 keyInfo.AddClause(new System.Security.Cryptography.Xml.RSAKeyValue(rsaKey));
 
                 var keyData = new System.Security.Cryptography.Xml.KeyInfoX509Data(certificate);
@@ -421,7 +421,7 @@ namespace FirmaElectronicaV2
             x509Store.Open(OpenFlags.ReadOnly);
             foreach (X509Certificate2 _cert in x509Store.Certificates)
             {
-                if (_cert.SubjectName.Name.IndexOf(CertificateSubject) > -1)
+                if (_cert.GetNameInfo(X509NameType.SimpleName, false) == CertificateSubject)
                 {
                     cert = _cert;
                     break;

@@ -10,7 +10,7 @@ namespace FirmaElectronicaV2.Tests
 {
     public class TrabajosTests : IClassFixture<ProgramaEnMarcha>
     {
-        private const string Sociedad = "<?xml version=\"1.0\"?>\n<Actuacion><Sociedad id=\"S1\"><Nombre>Ejemplo SpA</Nombre><Nodo id=\"N1\">Constitucion</Nodo></Sociedad></Actuacion>";
+        private const string Sociedad = "<?xml version=\"1.0\"?>\n<Actuacion><Sociedad id=\"S1\"><Nombre>Ejemplo SpA</Nombre><Nodo id=\"N1\">Constitución</Nodo></Sociedad></Actuacion>";
         private const string Registro = "<?xml version=\"1.0\"?>\n<RegistroAnotaciones><Anotacion>Modificacion</Anotacion></RegistroAnotaciones>";
         private readonly ProgramaEnMarcha programa;
 
@@ -63,6 +63,7 @@ namespace FirmaElectronicaV2.Tests
             Dictionary<string, string> actuaciones = Actuaciones(respuesta.xml);
             Assert.Equal(new[] { "S1", "0" }, actuaciones.Keys);
 
+            Assert.Contains("Constitución", actuaciones["S1"]);
             SignedXml sociedad = Firma(actuaciones["S1"]);
             Assert.True(sociedad.CheckSignature(programa.Certificado, true));
             Assert.Equal(new[] { "#S1", "#N1" }, sociedad.SignedInfo.References.Cast<Reference>().Select(r => r.Uri));
@@ -74,9 +75,12 @@ namespace FirmaElectronicaV2.Tests
         [Fact]
         public void InformaElErrorEnVezDeFirmar()
         {
-            Proceso desconocido = programa.Enviar("desconocido", Solicitud("Maria Nadie", "N1", Sociedad));
-            Assert.StartsWith("Error.- No se pudo firmar XML.- ", desconocido.error);
-            Assert.Equal("", desconocido.xml);
+            foreach (string titular in new[] { "Maria Nadie", "Juan Perez", "" })
+            {
+                Proceso desconocido = programa.Enviar("desconocido", Solicitud(titular, "N1", Sociedad));
+                Assert.StartsWith("Error.- No se pudo firmar XML.- ", desconocido.error);
+                Assert.Equal("", desconocido.xml);
+            }
 
             Proceso sinNodo = programa.Enviar("sinNodo", Solicitud(ProgramaEnMarcha.Titular, null, Sociedad));
             Assert.Equal("Error al firmar", sinNodo.error);
