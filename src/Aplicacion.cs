@@ -351,9 +351,9 @@ namespace FirmaElectronicaV2
                 {
                     for (int i = 0; i < Elements.Count; ++i)
                     {
-                        var SingedDoc = new CustomIdSignedXml(doc);
-                        SingedDoc.LoadXml((System.Xml.XmlElement)Elements[i]);
-                        if (!SingedDoc.CheckSignature())
+                        var SignedDoc = new CustomIdSignedXml(doc);
+                        SignedDoc.LoadXml((System.Xml.XmlElement)Elements[i]);
+                        if (!SignedDoc.CheckSignature())
                             return "Error.- No se pudo validar una de las firmas";
                     }
                 }
