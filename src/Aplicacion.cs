@@ -260,9 +260,9 @@ namespace FirmaElectronicaV2
                     System.Xml.XmlNodeList elemListAct = doc.GetElementsByTagName("Actuaciones");
                     System.Xml.XmlNodeList elemListA = ((System.Xml.XmlElement)elemListAct[0]).GetElementsByTagName("Actuacion");
                     string xmlFile = "", salida = "";
-                    foreach (System.Xml.XmlElement menu in elemListA)
+                    foreach (System.Xml.XmlElement elemActuacion in elemListA)
                     {
-                        string Actuacion = menu.InnerText;
+                        string Actuacion = elemActuacion.InnerText;
                         byte[] nuevaActuacion = Convert.FromBase64String(Actuacion);
                         xmlFile = Encoding.UTF8.GetString(nuevaActuacion);
                         string elUri = "";
