@@ -232,10 +232,10 @@ namespace FirmaElectronicaV2
                 try
                 {
                     string url = "http://localhost:3063/FirmaElectronica/values/finalizaAplicacion";
-                    var httpWebRequest = (HttpWebRequest)WebRequest.Create(url);
+                    var httpWebRequest = WebRequest.Create(url);
                     httpWebRequest.Method = "GET";
 
-                    var httpResponse = (HttpWebResponse)httpWebRequest.GetResponse();
+                    var httpResponse = httpWebRequest.GetResponse();
                 }
                 catch { }
                 Application.Exit();
