@@ -174,7 +174,6 @@ namespace FirmaElectronicaV2
                 }
                 catch (Exception ex)
                 {
-                    string a = "";
                 }
             }
             else
